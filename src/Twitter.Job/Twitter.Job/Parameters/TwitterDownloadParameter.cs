@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Twitter.Helper.Models;
+
+namespace Twitter.Job.Parameters
+{
+    /// <summary>
+    /// 用來下載媒體Job啟動用的參數
+    /// </summary>
+    public class TwitterDownloadParameter
+    {
+        /// <summary>
+        /// 發布者
+        /// </summary>
+        public string User { get; set; }
+
+        /// <summary>
+        /// 貼文集合
+        /// </summary>
+        public IEnumerable<TwitterPostModel> Posts { get; set; }
+
+        /// <summary>
+        /// 下載檢查時間
+        /// </summary>
+        public DateTimeOffset? DownloadTime { get; set; }
+
+        /// <inheritdoc />
+        public override string ToString() =>
+            $"{User}，共 {Posts?.Count()} 筆";
+    }
+}
