@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Twitter.Helper.Extensions;
 using Twitter.Job.Jobs;
 using NET.Extensions;

@@ -78,26 +78,31 @@ internal class TwitterJob(ITwitterMediaJob twitterMediaJob, ITwitterPostJob twit
     {
         if (parameter.Medias?.Any() is true)
         {
+            var medias = parameter.Medias?.Where(x => x.Type is Helper.Enums.MediaType.Media);
+            var communityMedias = parameter.Medias?.Where(x => x.Type is Helper.Enums.MediaType.Community);
             BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(context, new()
             {
                 TimelineEndByHistory = parameter.TimelineEndByHistory,
-                Medias = parameter.Medias?.Where(x => x.Type is Helper.Enums.MediaType.Media),
+                Medias = medias,
             }, cancellationToken));
 
             BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.CommunityMediaAsync(context, new()
             {
                 TimelineEndByHistory = parameter.TimelineEndByHistory,
-                Medias = parameter.Medias?.Where(x => x.Type is Helper.Enums.MediaType.Community),
+                Medias = communityMedias,
             }, cancellationToken));
         }
 
         if (parameter.Posts?.Any() is true)
         {
-            BackgroundJob.Enqueue<ITwitterPostJob>(job => job.CommunityPostAsync(context, new()
+            foreach (var communityId in parameter.Posts.Select(x => x.Credential ?? x.Account).WhereNotNull())
             {
-                TimelineEndByHistory = parameter.TimelineEndByHistory,
-                CommunityIds = parameter.Posts?.Select(x => x.Credential ?? x.Account).WhereNotNull(),
-            }, cancellationToken));
+                BackgroundJob.Enqueue<ITwitterPostJob>(job => job.CommunityPostAsync(context, new()
+                {
+                    TimelineEndByHistory = parameter.TimelineEndByHistory,
+                    CommunityId = communityId,
+                }, cancellationToken));
+            }
         }
 
         if (parameter.Recaptcha is true)

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Twitter.Helper.Models;
 
 namespace Twitter.Job.Parameters
@@ -11,6 +13,21 @@ namespace Twitter.Job.Parameters
         /// 如果是更新，是否執行到歷史記錄結束
         /// </summary>
         public bool TimelineEndByHistory { get; set; } = false;
+
+        /// <summary>
+        /// 發布者
+        /// </summary>
+        public string User { get; set; }
+
+        /// <summary>
+        /// 媒體的篩選
+        /// </summary>
+        public IEnumerable<TwitterMediaModel> Medias { get; set; }
+
+        /// <summary>
+        /// 工作最大運行時間
+        /// </summary>
+        public TimeSpan WorkDurationLimit { get; set; } = TimeSpan.FromHours(1);
 
         /// <inheritdoc />
         public override string ToString() =>

@@ -25,6 +25,16 @@ namespace Twitter.Job.Parameters
         /// </summary>
         public DateTimeOffset? DownloadTime { get; set; }
 
+        /// <summary>
+        /// 媒體的篩選
+        /// </summary>
+        public IEnumerable<TwitterMediaModel> Medias { get; set; }
+
+        /// <summary>
+        /// 是否為社群
+        /// </summary>
+        public bool IsCommunity { get; set; }
+
         /// <inheritdoc />
         public override string ToString() =>
             $"{User}，共 {Posts?.Count()} 筆";

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Twitter.Helper.Models;
 
 namespace Twitter.Job.Parameters
@@ -16,6 +17,21 @@ namespace Twitter.Job.Parameters
         /// 發布者
         /// </summary>
         public string User { get; set; }
+
+        /// <summary>
+        /// 媒體的篩選
+        /// </summary>
+        public IEnumerable<TwitterMediaModel> Medias { get; set; }
+
+        /// <summary>
+        /// 除錯模式
+        /// </summary>
+        public bool DebugMode { get; set; }
+
+        /// <summary>
+        /// 工作最大運行時間（毫秒），未指定時為 0
+        /// </summary>
+        public int WorkDurationLimit { get; set; }
 
         /// <inheritdoc />
         public override string ToString() =>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Twitter.Helper.Models;
 
 namespace Twitter.Job.Parameters
@@ -8,6 +9,23 @@ namespace Twitter.Job.Parameters
     /// </summary>
     public class TwitterPostParameter : TwitterRecordUpdateModel
     {
+        /// <summary>
+        /// 初始化參數
+        /// </summary>
+        public TwitterPostParameter()
+        {
+        }
+
+        /// <summary>
+        /// 以更新的參數初始化
+        /// </summary>
+        /// <param name="parameter">更新的參數</param>
+        public TwitterPostParameter(TwitterUpdateParameter parameter)
+        {
+            User = parameter.Posts?.FirstOrDefault()?.User;
+            TimelineEndByHistory = parameter.TimelineEndByHistory;
+        }
+
         /// <inheritdoc />
         public override string ToString() =>
             $"{UserName}，已下載：{Count}，已記錄：{Record}，最後更新：{LastDate}，{(TimelineEndByHistory ? "再次讀取" : "初次讀取")}";

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Twitter.Helper.Enums;
+using Twitter.Helper.Models;
 using Twitter.Helper.Options;
 
 namespace Twitter.Job.Parameters
@@ -14,6 +16,36 @@ namespace Twitter.Job.Parameters
         /// 發布者
         /// </summary>
         public IEnumerable<string> Users { get; set; } = [];
+
+        /// <summary>
+        /// 來源
+        /// </summary>
+        public TwitterChannel Channel { get; set; }
+
+        /// <summary>
+        /// 使用者或社群的編號
+        /// </summary>
+        public IEnumerable<string> Ids { get; set; } = [];
+
+        /// <summary>
+        /// 媒體的篩選
+        /// </summary>
+        public IEnumerable<TwitterMediaModel> Medias { get; set; }
+
+        /// <summary>
+        /// 社群的貼文
+        /// </summary>
+        public IEnumerable<TwitterMediaModel> Posts { get; set; }
+
+        /// <summary>
+        /// 如果是更新，是否執行到歷史記錄結束
+        /// </summary>
+        public bool TimelineEndByHistory { get; set; }
+
+        /// <summary>
+        /// 重覆錯誤時暫停匯入作業
+        /// </summary>
+        public bool Recaptcha { get; set; }
 
         /// <inheritdoc />
         public override string ToString() =>

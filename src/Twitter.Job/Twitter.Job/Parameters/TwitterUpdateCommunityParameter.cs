@@ -15,6 +15,11 @@ namespace Twitter.Job.Parameters
         /// </summary>
         public IEnumerable<string> Communities { get; set; } = [];
 
+        /// <summary>
+        /// 社群編號
+        /// </summary>
+        public string CommunityId { get; set; }
+
         /// <inheritdoc />
         public override string ToString() =>
             $"{Communities.Count()} 個貼文與媒體";
