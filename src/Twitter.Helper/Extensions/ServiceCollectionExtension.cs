@@ -1,4 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
 using Twitter.Helper.Options;
 
 namespace Twitter.Helper.Extensions;
@@ -19,6 +23,16 @@ public static class ServiceCollectionExtension
     public static IServiceCollection AddTwitterHelper(this IServiceCollection services, string twitterClient, string chatClient, bool isDebug)
     {
         services.AddOptions<TwitterOption>().BindConfiguration("Twitter").Configure(x => x.DebugMode |= isDebug);
+        services.AddHttpClient(twitterClient, (provider, client) => client.BaseAddress = new(provider.GetRequiredService<IOptions<TwitterOption>>().Value.BaseAddress));
+        services.AddHttpClient(chatClient);
+        services.AddDbContext<TwitterDbContext>((provider, builder) =>
+            builder.UseSqlite(provider.GetRequiredService<IConfiguration>().GetConnectionString("Twitter") ?? "Data Source=twitter.db"));
+
+        static HttpClient Client(IServiceProvider provider, string name) => provider.GetRequiredService<IHttpClientFactory>().CreateClient(name);
+        services.TryAddScoped<ITwitterHelper>(x => ActivatorUtilities.CreateInstance<TwitterHelper>(x, Client(x, twitterClient)));
+        services.TryAddScoped<ITwitterMediaHelper>(x => ActivatorUtilities.CreateInstance<TwitterMediaHelper>(x, Client(x, twitterClient)));
+        services.TryAddScoped<ITwitterNotifyHelper>(x => ActivatorUtilities.CreateInstance<TwitterNotifyHelper>(x, Client(x, chatClient)));
+        services.TryAddScoped<ITwitterRecordHelper, TwitterRecordHelper>();
         return services;
     }
 }
