@@ -40,17 +40,18 @@ internal class TwitterJob(ITwitterMediaJob twitterMediaJob, ITwitterPostJob twit
     {
         if (parameter.Medias?.Any() is true)
         {
-            BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(context, new()
+            BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(null, new()
             {
                 Medias = parameter.Medias,
                 TimelineEndByHistory = parameter.TimelineEndByHistory,
                 DebugMode = parameter.DebugMode,
+                User = "0",
             }, cancellationToken));
         }
 
         if (parameter.Posts?.Any() is true)
         {
-            BackgroundJob.Enqueue<ITwitterPostJob>(job => job.PostAsync(context, new(parameter), cancellationToken));
+            BackgroundJob.Enqueue<ITwitterPostJob>(job => job.PostAsync(null, new(parameter), cancellationToken));
         }
 
         if (parameter.Recaptcha is true)
@@ -80,16 +81,18 @@ internal class TwitterJob(ITwitterMediaJob twitterMediaJob, ITwitterPostJob twit
         {
             var medias = parameter.Medias?.Where(x => x.Type is Helper.Enums.MediaType.Media);
             var communityMedias = parameter.Medias?.Where(x => x.Type is Helper.Enums.MediaType.Community);
-            BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(context, new()
+            BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(null, new()
             {
                 TimelineEndByHistory = parameter.TimelineEndByHistory,
                 Medias = medias,
+                User = "0",
             }, cancellationToken));
 
-            BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.CommunityMediaAsync(context, new()
+            BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.CommunityMediaAsync(null, new()
             {
                 TimelineEndByHistory = parameter.TimelineEndByHistory,
                 Medias = communityMedias,
+                User = "0",
             }, cancellationToken));
         }
 
@@ -97,7 +100,7 @@ internal class TwitterJob(ITwitterMediaJob twitterMediaJob, ITwitterPostJob twit
         {
             foreach (var communityId in parameter.Posts.Select(x => x.Credential ?? x.Account).WhereNotNull())
             {
-                BackgroundJob.Enqueue<ITwitterPostJob>(job => job.CommunityPostAsync(context, new()
+                BackgroundJob.Enqueue<ITwitterPostJob>(job => job.CommunityPostAsync(null, new()
                 {
                     TimelineEndByHistory = parameter.TimelineEndByHistory,
                     CommunityId = communityId,

@@ -231,7 +231,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                     parameter.WorkDurationLimit = ((int)increase.TotalMilliseconds);
 
                     // 重起繪圖工作
-                    BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(context, parameter, cancellationToken));
+                    BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(null, parameter, cancellationToken));
                     break;
                 }
 
@@ -461,7 +461,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                     parameter.WorkDurationLimit = parameter.WorkDurationLimit.Add(increase);
 
                     // 重起繪圖工作
-                    BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.CommunityMediaAsync(context, parameter, cancellationToken));
+                    BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.CommunityMediaAsync(null, parameter, cancellationToken));
                     break;
                 }
 
