@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Hangfire;
+using Hangfire.Server;
 using Hangfire.States;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -25,7 +26,7 @@ if (args.Length == 0)
 var method = new[] { typeof(ITwitterJob), typeof(ITwitterPostJob), typeof(ITwitterMediaJob), typeof(ITwitterDownloadJob) }
     .Select(x => x.GetMethod(args[0])).OfType<System.Reflection.MethodInfo>().FirstOrDefault() ?? throw new ArgumentException($"找不到工作：{args[0]}");
 var values = method.GetParameters().Select(x => x.ParameterType == typeof(CancellationToken) ? CancellationToken.None
-    : x.ParameterType == typeof(Hangfire.Server.PerformContext) ? null
+    : x.ParameterType == typeof(PerformContext) ? null
     : JsonSerializer.Deserialize(File.ReadAllText(args[1]), x.ParameterType)).ToArray();
 
 await host.StartAsync();

@@ -73,7 +73,8 @@ internal class TwitterHelper(HttpClient client, IOptions<TwitterOption> options,
         if (_login && force is false) return;
 
         using var response = await client.PostAsync("login", new FormUrlEncodedContent([new("name", options.Value.LoginName ?? "")]));
-        _login = response.EnsureSuccessStatusCode().IsSuccessStatusCode;
+        response.EnsureSuccessStatusCode();
+        _login = true;
     }
 
     /// <inheritdoc/>
@@ -155,7 +156,7 @@ internal class TwitterHelper(HttpClient client, IOptions<TwitterOption> options,
 
     /// <inheritdoc/>
     public IEnumerable<KeyValuePair<string, IEnumerable<string>?>> GetQueueClassifys(Dictionary<string, IEnumerable<string>?> classify) =>
-        classify.OrderBy(x => Enum.TryParse<MediaType>(x.Key, out var type) ? type : MediaType.Video + 1);
+        classify.OrderBy(x => Enum.Parse<MediaType>(x.Key));
 
     /// <inheritdoc/>
     public Task PrepareDownloadAsync(string directory, CancellationToken cancellationToken = default) =>
