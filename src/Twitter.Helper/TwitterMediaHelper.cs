@@ -19,10 +19,7 @@ internal class TwitterMediaHelper(HttpClient client, TwitterDbContext database, 
         var posts = await database.Pendings.Where(x => EF.Property<string>(x, "User") == user).ToListAsync(cancellationToken);
 
         // 放開其他工作已刪除的，讓載入的圖片都在分類中
-        foreach (var entry in database.ChangeTracker.Entries<TwitterPostModel>().Where(x => posts.Contains(x.Entity) is false).ToList())
-        {
-            entry.State = EntityState.Detached;
-        }
+        Detach(x => posts.Contains(x) is false);
 
         return Enum.GetValues<MediaType>().ToDictionary(x => $"{x}", x => (IEnumerable<string>?)posts.Where(y => y.MediaType == x).Select(y => y.PostId).ToList());
     }
@@ -51,10 +48,7 @@ internal class TwitterMediaHelper(HttpClient client, TwitterDbContext database, 
     {
         // 其他工作可能已刪除，直接刪除資料列，再放開同一工作中載入的
         await database.Pendings.Where(x => x.PostId == post.PostId && x.MediaLocation == post.MediaLocation).ExecuteDeleteAsync(cancellationToken);
-        foreach (var entry in database.ChangeTracker.Entries<TwitterPostModel>().Where(x => x.Entity.PostId == post.PostId && x.Entity.MediaLocation == post.MediaLocation).ToList())
-        {
-            entry.State = EntityState.Detached;
-        }
+        Detach(x => x.PostId == post.PostId && x.MediaLocation == post.MediaLocation);
     }
 
     /// <inheritdoc/>
@@ -66,5 +60,17 @@ internal class TwitterMediaHelper(HttpClient client, TwitterDbContext database, 
         model.Count = downloads.Count;
         model.LastDate = downloads.Count > 0 ? downloads.Max() : null;
         return model;
+    }
+
+    /// <summary>
+    /// 不再追蹤符合條件的待處理圖片。
+    /// </summary>
+    /// <param name="predicate">條件。</param>
+    private void Detach(Func<TwitterPostModel, bool> predicate)
+    {
+        foreach (var entry in database.ChangeTracker.Entries<TwitterPostModel>().Where(x => predicate(x.Entity)).ToList())
+        {
+            entry.State = EntityState.Detached;
+        }
     }
 }

@@ -18,6 +18,16 @@ internal class TwitterRecordHelper(IOptions<TwitterOption> options, TwitterDbCon
     /// </summary>
     private readonly DateTime _today = DateTime.Today, _yesterday = DateTime.Today.AddDays(-1);
 
+    /// <summary>
+    /// 昨天讀取的名稱。
+    /// </summary>
+    private IQueryable<string> YesterDayRecords => database.Records.Where(x => x.Created >= _yesterday && x.Created < _today).Select(x => x.User);
+
+    /// <summary>
+    /// 昨天下載的名稱。
+    /// </summary>
+    private IQueryable<string> YesterDayDownloads => database.Downloads.Where(x => x.Created >= _yesterday && x.Created < _today).Select(x => x.User);
+
     /// <inheritdoc/>
     public async Task InsertAsync(TwitterRecordModel model, CancellationToken cancellationToken = default)
     {
@@ -47,19 +57,19 @@ internal class TwitterRecordHelper(IOptions<TwitterOption> options, TwitterDbCon
 
     /// <inheritdoc/>
     public Task<IEnumerable<string>> GetYesterDayAsync(CancellationToken cancellationToken = default) =>
-        GetYesterDayAsync(database.Records.Where(x => x.Created >= _yesterday && x.Created < _today).Select(x => x.User), false, cancellationToken);
+        GetYesterDayAsync(YesterDayRecords, false, cancellationToken);
 
     /// <inheritdoc/>
     public Task<IEnumerable<string>> GetYesterDayCommunityAsync(CancellationToken cancellationToken = default) =>
-        GetYesterDayAsync(database.Records.Where(x => x.Created >= _yesterday && x.Created < _today).Select(x => x.User), true, cancellationToken);
+        GetYesterDayAsync(YesterDayRecords, true, cancellationToken);
 
     /// <inheritdoc/>
     public Task<IEnumerable<string>> GetYesterDayMediaAsync(CancellationToken cancellationToken = default) =>
-        GetYesterDayAsync(database.Downloads.Where(x => x.Created >= _yesterday && x.Created < _today).Select(x => x.User), false, cancellationToken);
+        GetYesterDayAsync(YesterDayDownloads, false, cancellationToken);
 
     /// <inheritdoc/>
     public Task<IEnumerable<string>> GetYesterDayCommunityMediaAsync(CancellationToken cancellationToken = default) =>
-        GetYesterDayAsync(database.Downloads.Where(x => x.Created >= _yesterday && x.Created < _today).Select(x => x.User), true, cancellationToken);
+        GetYesterDayAsync(YesterDayDownloads, true, cancellationToken);
 
     /// <inheritdoc/>
     public Task<List<TwitterUserModel>> GetUserUrlAsync(CancellationToken cancellationToken = default) =>
