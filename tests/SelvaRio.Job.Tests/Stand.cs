@@ -111,6 +111,8 @@ public class Stand
                 ["alice/media"] = [Post("4", "alice", "Media", "media/d.png"), Post("5", "alice", "Media", "media/a.jpg"), Post("6", "alice", "Media", "media/b.jpg")],
                 ["i/communities/1/posts"] = [Post("7", "bob", "Community", "media/a.jpg"), Post("8", "carol", "Community", "media/b.jpg")],
                 ["i/communities/1/media"] = [Post("9", "bob", "Community", "media/d.png"), Post("10", "carol", "Video")],
+                ["i/communities/2/posts"] = [Post("20", "ivan", "Community", "media/a.jpg"), Post("21", "ivan", "Community", "media/b.jpg"), Post("22", "ivan", "Community", "media/d.png")],
+                ["i/communities/2/media"] = [Post("23", "ivan", "Community", "media/a.jpg"), Post("24", "ivan", "Community", "media/b.jpg"), Post("25", "ivan", "Community", "media/d.png")],
                 ["home"] = [Post("11", "dave", "Media"), Post("12", "erin", "Media"), Post("13", "frank", "Media"), Post("14", "grace", "Media"), Post("15", "heidi", "Media")],
                 ["bulk/posts"] = [.. Enumerable.Range(100, 64).Select(x => Post($"{x}", "bulk", "Media"))],
             },

@@ -212,7 +212,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                 }
 
                 // 把繪圖的偵錯拿掉，快速抓取媒體
-                var progress = workTime.TotalMilliseconds * 100 / limit;
+                var progress = Math.Min(workTime.TotalMilliseconds * 100 / limit, 100);
                 try
                 {
                     progressBar.SetValue(progress);
@@ -441,7 +441,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
             while (_twitterHelper.TimelineEnd is false && cancellationToken.IsCancellationRequested is false)
             {
                 var workTime = DateTimeOffset.Now - downloadTime;
-                var progress = workTime.TotalMilliseconds * 100 / parameter.WorkDurationLimit.TotalMilliseconds;
+                var progress = Math.Min(workTime.TotalMilliseconds * 100 / parameter.WorkDurationLimit.TotalMilliseconds, 100);
                 try
                 {
                     progressBar.SetValue(progress);

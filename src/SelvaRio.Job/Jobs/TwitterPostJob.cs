@@ -98,7 +98,7 @@ internal class TwitterPostJob : ITwitterPostJob
         while (_twitterHelper.TimelineEnd is false && cancellationToken.IsCancellationRequested is false)
         {
             var workTime = DateTimeOffset.Now - downloadTime;
-            var progress = workTime.TotalMilliseconds * 100 / parameter.WorkDurationLimit.TotalMilliseconds;
+            var progress = Math.Min(workTime.TotalMilliseconds * 100 / parameter.WorkDurationLimit.TotalMilliseconds, 100);
             try
             {
                 progressBar.SetValue(progress);
@@ -252,7 +252,7 @@ internal class TwitterPostJob : ITwitterPostJob
             while (_twitterHelper.TimelineEnd is false && cancellationToken.IsCancellationRequested is false)
             {
                 var workTime = DateTimeOffset.Now - downloadTime;
-                var progress = workTime.TotalMilliseconds * 100 / parameter.WorkDurationLimit.TotalMilliseconds;
+                var progress = Math.Min(workTime.TotalMilliseconds * 100 / parameter.WorkDurationLimit.TotalMilliseconds, 100);
                 try
                 {
                     progressBar.SetValue(progress);
