@@ -76,6 +76,23 @@ public class RuleTests : Stand
     }
 
     [Fact]
+    public async Task WorkDurationLimit_ExceededRestartsWithoutProgressError()
+    {
+        var limit = TimeSpan.FromTicks(1);
+
+        string[] outputs =
+        [
+            await RunAsync("PostAsync", new { UserName = "alice", Directory = "alice", WorkDurationLimit = limit }),
+            await RunAsync("CommunityPostAsync", new { CommunityId = "2", WorkDurationLimit = limit }),
+            await RunAsync("MediaAsync", new { UserName = "alice", Directory = "alice" }),
+            await RunAsync("CommunityMediaAsync", new { CommunityId = "2", Directory = "2", WorkDurationLimit = limit }),
+        ];
+
+        Assert.All(outputs, x => Assert.Contains("# 讀取超過", x));
+        Assert.All(outputs, x => Assert.DoesNotContain("設定進度條錯誤", x));
+    }
+
+    [Fact]
     public async Task TimelineEndByHistory_StopsAtDownloadedOnlyWhenFalse()
     {
         using (var database = Database())
