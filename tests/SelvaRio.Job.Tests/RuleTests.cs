@@ -93,6 +93,22 @@ public class RuleTests : Stand
     }
 
     [Fact]
+    public async Task MediaAsync_DebugModeStillReportsDrawingErrors()
+    {
+        Settings["Twitter:DebugMode"] = "true";
+        using (var database = Database())
+        {
+            database.Pendings.Add(new() { PostId = "30", PostUser = "alice", MediaType = MediaType.Media, MediaLocation = 1, MediaUrl = "media/none.jpg" }).Property("User").CurrentValue = "alice";
+            database.SaveChanges();
+        }
+
+        var output = await RunAsync("MediaAsync", new { UserName = "alice", Directory = "alice", WorkDurationLimit = 3600000 });
+
+        Assert.Contains("# 錯誤: Response status code does not indicate success", output);
+        Assert.Contains("讀取媒體的過程中發生錯誤", output);
+    }
+
+    [Fact]
     public async Task TimelineEndByHistory_StopsAtDownloadedOnlyWhenFalse()
     {
         using (var database = Database())

@@ -278,16 +278,17 @@ internal class TwitterMediaJob : ITwitterMediaJob
             var postTotal = imageList.Count + postList.Count;
 
             // 傳送記錄下來的通知
+            var notify = true;
             if (_options.Value.DebugMode)
             {
                 // 沒有新貼文就不再通知
-                if (postSkipCount is 0) return;
+                if (postSkipCount is 0) notify = false;
                 // 有繪圖結果就不再通知被略過剩餘數量
-                else if (postTotal > 0) return;
+                else if (postTotal > 0) notify = false;
 
                 postTotal = postList.Count > int.MaxValue ? int.MaxValue : Convert.ToInt32(postList.Count);
             }
-            await _twitterNotifyHelper.SendReadAsync(parameter.UserName!, postTotal, cancellationToken);
+            if (notify) await _twitterNotifyHelper.SendReadAsync(parameter.UserName!, postTotal, cancellationToken);
 
             // 輸出並結束本次的訪問
             if (exceptionQueue.Count > 0)
@@ -510,16 +511,17 @@ internal class TwitterMediaJob : ITwitterMediaJob
             var postTotal = imageList.Count + postList.Count;
 
             // 傳送記錄下來的通知
+            var notify = true;
             if (_options.Value.DebugMode)
             {
                 // 沒有新貼文就不再通知
-                if (postSkipCount is 0) return;
+                if (postSkipCount is 0) notify = false;
                 // 有繪圖結果就不再通知被略過剩餘數量
-                else if (postTotal > 0) return;
+                else if (postTotal > 0) notify = false;
 
                 postTotal = postList.Count > int.MaxValue ? int.MaxValue : Convert.ToInt32(postList.Count);
             }
-            await _twitterNotifyHelper.SendReadCommunityAsync(parameter.CommunityId!, postTotal, cancellationToken);
+            if (notify) await _twitterNotifyHelper.SendReadCommunityAsync(parameter.CommunityId!, postTotal, cancellationToken);
 
             // 輸出並結束本次的訪問
             if (exceptionQueue.Count > 0)
