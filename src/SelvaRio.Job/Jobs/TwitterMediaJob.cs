@@ -126,6 +126,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                 context!.WriteLine("# 繪製: {0}", string.Join("、", _twitterHelper.GetDrawSetting(classify)));
                 while (imageList.Any())
                 {
+                    var imageCount = imageList.Count;
                     foreach (var media in _twitterHelper.GetQueueClassifys(classify))
                     {
                         if (cancellationToken.IsCancellationRequested) break;
@@ -165,8 +166,9 @@ internal class TwitterMediaJob : ITwitterMediaJob
                         break;
                     }
 
-                    // 重新整理清單
+                    // 重新整理清單，這一輪沒有刪除任何媒體（不在分類中或已取消）就結束繪圖
                     imageList = await _twitterHelper.GetImagesAsync();
+                    if (imageList.Count >= imageCount) break;
                 }
             }
             else
@@ -377,6 +379,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                 context!.WriteLine("# 繪製: {0}", string.Join("、", _twitterHelper.GetDrawSetting(classify)));
                 while (imageList.Any())
                 {
+                    var imageCount = imageList.Count;
                     foreach (var media in _twitterHelper.GetQueueClassifys(classify))
                     {
                         if (cancellationToken.IsCancellationRequested) break;
@@ -416,8 +419,9 @@ internal class TwitterMediaJob : ITwitterMediaJob
                         break;
                     }
 
-                    // 重新整理清單
+                    // 重新整理清單，這一輪沒有刪除任何媒體（不在分類中或已取消）就結束繪圖
                     imageList = await _twitterHelper.GetImagesAsync();
+                    if (imageList.Count >= imageCount) break;
                 }
             }
             else
