@@ -78,6 +78,7 @@ namespace Twitter.Job.Jobs
                 catch (Exception ex)
                 {
                     exceptionQueue.Enqueue(ex);
+                    break;
                 }
             }
 
@@ -194,6 +195,7 @@ namespace Twitter.Job.Jobs
                 catch (Exception ex)
                 {
                     exceptionQueue.Enqueue(ex);
+                    break;
                 }
             }
 
