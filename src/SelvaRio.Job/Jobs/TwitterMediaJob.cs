@@ -288,7 +288,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                 // 有繪圖結果就不再通知被略過剩餘數量
                 else if (postTotal > 0) notify = false;
 
-                postTotal = postList.Count > int.MaxValue ? int.MaxValue : Convert.ToInt32(postList.Count);
+                postTotal = postList.Count;
             }
             if (notify) await _twitterNotifyHelper.SendReadAsync(parameter.UserName!, postTotal, cancellationToken);
 
@@ -523,7 +523,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                 // 有繪圖結果就不再通知被略過剩餘數量
                 else if (postTotal > 0) notify = false;
 
-                postTotal = postList.Count > int.MaxValue ? int.MaxValue : Convert.ToInt32(postList.Count);
+                postTotal = postList.Count;
             }
             if (notify) await _twitterNotifyHelper.SendReadCommunityAsync(parameter.CommunityId!, postTotal, cancellationToken);
 

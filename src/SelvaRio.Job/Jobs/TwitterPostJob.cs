@@ -157,8 +157,7 @@ internal class TwitterPostJob : ITwitterPostJob
             }, cancellationToken));
 
             // 傳送記錄下來的通知
-            var postTotal = postList.Count > int.MaxValue ? int.MaxValue : Convert.ToInt32(postList.Count);
-            await _twitterNotifyHelper.SendReadCommunityAsync(parameter.CommunityId!, postTotal, cancellationToken);
+            await _twitterNotifyHelper.SendReadCommunityAsync(parameter.CommunityId!, postList.Count, cancellationToken);
         }
         else if (postSkipCount == 0)
         {
@@ -311,8 +310,7 @@ internal class TwitterPostJob : ITwitterPostJob
                 }, cancellationToken));
 
                 // 傳送記錄下來的通知
-                var postTotal = postList.Count > int.MaxValue ? int.MaxValue : Convert.ToInt32(postList.Count);
-                await _twitterNotifyHelper.SendReadAsync(parameter.UserName!, postTotal, cancellationToken);
+                await _twitterNotifyHelper.SendReadAsync(parameter.UserName!, postList.Count, cancellationToken);
             }
             else if (postSkipCount == 0)
             {
