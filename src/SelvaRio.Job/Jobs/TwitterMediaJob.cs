@@ -110,7 +110,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
             {
                 // 還沒運轉就走 1 % 的進度
                 if (_twitterHelper.MediaEmpty) progressBar.SetValue(1);
-                (_, _) = await _twitterHelper.ScrollMediaAsync(parameter.TimelineEndByHistory, cancellationToken);
+                await _twitterHelper.ScrollMediaAsync(parameter.TimelineEndByHistory, cancellationToken);
             }
 
             // 回到第一輪
@@ -193,14 +193,14 @@ internal class TwitterMediaJob : ITwitterMediaJob
             while (_twitterHelper.TimelineEnd is false && cancellationToken.IsCancellationRequested is false)
             {
                 var workTime = DateTimeOffset.Now - downloadTime;
-                int limit;
-                if ((limit = parameter.WorkDurationLimit) < 0)
+                var limit = parameter.WorkDurationLimit;
+                if (limit < 0)
                 {
                     // 因為 parameter.WorkDurationLimit 這參數值未初始化，會變成 0
                     // 不好直接賦值，因此只好解析 null 安全的一次轉換找出可用的值
                     using var connection = JobStorage.Current.GetConnection();
-                    var hangfire = connection.GetStateData(context!.BackgroundJob.Id)?.Data;
-                    if (hangfire?.TryGetValue("WorkDurationLimit", out var durationValue) is true)
+                    var stateData = connection.GetStateData(context!.BackgroundJob.Id)?.Data;
+                    if (stateData?.TryGetValue("WorkDurationLimit", out var durationValue) is true)
                     {
                         limit = Convert.ToInt32(durationValue);
                     }
@@ -209,7 +209,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
                     {
                         // 初始化執行時間
                         var increase = TimeSpan.FromMinutes(_options.Value.IncreaseWorkDuration);
-                        parameter.WorkDurationLimit = ((int)increase.TotalMilliseconds);
+                        parameter.WorkDurationLimit = (int)increase.TotalMilliseconds;
                     }
                 }
 
@@ -226,11 +226,11 @@ internal class TwitterMediaJob : ITwitterMediaJob
 
                 if (workTime.TotalMilliseconds > limit)
                 {
-                    context!.WriteLine("# 讀取超過 {0} 分鐘", limit / 60000);
+                    context!.WriteLine("# 讀取超過 {0} 分鐘", limit / TimeSpan.MillisecondsPerMinute);
 
                     // 增加執行時間
                     var increase = TimeSpan.FromMinutes(_options.Value.IncreaseWorkDuration);
-                    parameter.WorkDurationLimit = ((int)increase.TotalMilliseconds);
+                    parameter.WorkDurationLimit = (int)increase.TotalMilliseconds;
 
                     // 重起繪圖工作
                     BackgroundJob.Enqueue<ITwitterMediaJob>(job => job.MediaAsync(null, parameter, cancellationToken));
@@ -363,7 +363,7 @@ internal class TwitterMediaJob : ITwitterMediaJob
             {
                 // 還沒運轉就走 1 % 的進度
                 if (_twitterHelper.MediaEmpty) progressBar.SetValue(1);
-                (_, _) = await _twitterHelper.ScrollCommunityMediaAsync(parameter.TimelineEndByHistory, cancellationToken);
+                await _twitterHelper.ScrollCommunityMediaAsync(parameter.TimelineEndByHistory, cancellationToken);
             }
 
             // 回到第一輪
