@@ -64,7 +64,7 @@ internal class TwitterDownloadJob : ITwitterDownloadJob
         // 對列表中的圖片網址與註解下載和存檔
         if (parameter.Posts?.Any() is true)
         {
-            var total = Convert.ToDouble(parameter.Posts.Count());
+            double total = parameter.Posts.Count();
             var success = 0d;
             foreach (var post in parameter.Posts)
             {

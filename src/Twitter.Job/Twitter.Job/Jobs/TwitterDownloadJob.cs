@@ -51,7 +51,7 @@ namespace Twitter.Job.Jobs
 
             var progress = context.WriteProgressBar();
             var _ = Directory.CreateDirectory(_options.Value.DownloadFolder).GetDirectories().Select(directory => directory.Name);
-            long downloadCount = Convert.ToInt64(0);
+            long downloadCount = 0;
             foreach (var post in parameter.Posts.WithProgress(progress))
             {
                 if (cancellationToken.IsCancellationRequested) break;
@@ -100,7 +100,7 @@ namespace Twitter.Job.Jobs
             }
 
             var progress = context.WriteProgressBar();
-            long downloadCount = Convert.ToInt64(0);
+            long downloadCount = 0;
             foreach (var post in parameter.Posts.WithProgress(progress))
             {
                 if (cancellationToken.IsCancellationRequested) break;
